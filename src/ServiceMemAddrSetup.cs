@@ -21,7 +21,7 @@ namespace Intel.DAL.Services.MemAddr.Impl
     /// Builds a memory or I/O vertex from the target definition tables of the device node and loads
     /// it into the requested loadable vertex.
     /// </summary>
-    public class ServiceMemAddrSetup : MarshalByRefObject, IServiceTargetStateSetup
+    public class ServiceMemAddrSetup : MarshalByRefObject, IServiceTargetStateSetup, IServiceMemAddrSetup
     {
         private static readonly ILog s_logger = LogManager.GetLogger(typeof(ServiceMemAddrSetup));
 

@@ -1,6 +1,5 @@
 using log4net;
 
-using Intel.DAL.Util;
 using Intel.Composite.Interface;
 using Intel.DAL.Common;
 using Intel.DAL.Common.IState;
@@ -9,7 +8,6 @@ using Intel.DAL.Services.TargetState;
 using Intel.DAL.Services.TargetTopology;
 using Intel.DAL.Services.TargetDefinitions;
 using Intel.DAL.Job;
-using Intel.DAL.Communication;
 using Intel.DAL.Services.MemAddr;
 
 namespace Intel.DAL.Services.MemAddr.Impl

@@ -183,15 +183,14 @@ namespace Intel.DAL.Services.MemAddr.Impl
             Dictionary<EOperationType, Dictionary<string, Dictionary<string, List<BitStreamDefVal>>>> opDict;
             Dictionary<string, Dictionary<string, List<BitStreamDefVal>>> accessWidthDict;
             Dictionary<string, List<BitStreamDefVal>> bitStreamDict;
-            // The second key looked up is the width, although _LoadBitstreamsPerCategory stores
-            // the bit stream name at that level. The order of keys must agree with the loader.
+            // The loader keys by the lower-cased bit stream name, then by the width.
             if ((_Bitstreams.TryGetValue(_deviceType, out opDict)) &&
                 opDict.TryGetValue(bsCategory, out accessWidthDict) &&
-                accessWidthDict.TryGetValue(strWidth, out bitStreamDict))
+                accessWidthDict.TryGetValue(strBitstream.ToLower(), out bitStreamDict))
             {
                 // On a miss TryGetValue sets bitStreams to null, so callers can get null rather
                 // than an empty list.
-                bFound = bitStreamDict.TryGetValue(strBitstream, out bitStreams);
+                bFound = bitStreamDict.TryGetValue(strWidth, out bitStreams);
             }
 
             // A missing First or Next block falls back to the plain stream without fast read. A

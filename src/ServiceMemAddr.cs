@@ -377,9 +377,10 @@ namespace Intel.DAL.Services.MemAddr.Impl
 
                 if (val != null)
                 {
-                    // The low 32 bits of the MSR value are returned as hex. On a null read the
-                    // result stays the empty string.
-                    val = val.Read(0, 32) as BitData;
+                    // Bits 32 to 44 of the MSR value, 13 bits starting at bit 32, hold the VMCS
+                    // region size and are returned as hex. On a null read the result stays the
+                    // empty string.
+                    val = val.Read(32, 13) as BitData;
                     strSize = val != null ? val.__hex__() : "<Unknown>";
                 }
             }
@@ -405,9 +406,9 @@ namespace Intel.DAL.Services.MemAddr.Impl
 
                 if (val != null)
                 {
-                    // Bits 32 to 44 of the MSR value, 13 bits starting at bit 32, are returned as
-                    // hex.
-                    val = val.Read(32, 13) as BitData;
+                    // The low 32 bits of the MSR value, holding the revision identifier in bits
+                    // 30:0, are returned as hex.
+                    val = val.Read(0, 32) as BitData;
                     strRevision = val != null ? val.__hex__() : "<Unknown>";
                 }
             }

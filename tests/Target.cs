@@ -42,11 +42,11 @@ namespace MemAddr.Tests
             return "<table name='" + name + "' deviceType='@type'>" + string.Concat(nodes) + "</table>";
         }
 
-        /// <param name="tags">"key=value" each.</param>
-        public static string Node(string name, params string[] tags)
+        /// <param name="content">Tags as "key=value", and child nodes made by Node.</param>
+        public static string Node(string name, params string[] content)
         {
             return "<node name='" + name + "'>" +
-                   string.Concat(tags.Select(t => "<tag key='" + t.Split('=')[0] + "' value='" + t.Substring(t.IndexOf('=') + 1) + "'/>")) +
+                   string.Concat(content.Select(c => c.StartsWith("<") ? c : "<tag key='" + c.Split('=')[0] + "' value='" + c.Substring(c.IndexOf('=') + 1) + "'/>")) +
                    "</node>";
         }
     }

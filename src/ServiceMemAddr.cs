@@ -220,8 +220,9 @@ namespace Intel.DAL.Services.MemAddr.Impl
 
         private void _LoadBitstreamsPerCategory(string strPath, EOperationType bsCategory)
         {
-            // Get all the bitstreams at path and load them in the class
-            foreach (IStateNav nav in _tdefs.GetTables(_DeviceNode, strPath))
+            // Get all the bitstreams at path and load them in the class. A device type without
+            // the table (GetTables answers null) has none of that category.
+            foreach (IStateNav nav in _tdefs.GetTables(_DeviceNode, strPath) ?? Enumerable.Empty<IStateNav>())
             {
                 IStateNavIterator gen = nav.GetNextGenNodes();
                 while (gen.MoveNext())

@@ -56,6 +56,10 @@ namespace MemAddr.Tests
             Assert.Equal("r64", _Values(memAddr.GetBitStream(EOperationType.mem, EAccessWidth._64, true, EMemoryAccessBlock.First, false)));
             Assert.Equal("w64", _Values(memAddr.GetBitStream(EOperationType.mem, EAccessWidth._64, false, EMemoryAccessBlock.Next, false)));
             Assert.Equal(string.Empty, _Values(memAddr.GetBitStream(EOperationType.mem, EAccessWidth._64, true, EMemoryAccessBlock.Last, false)));
+
+            // A device type without the I/O and cache tables still answers its memory streams.
+            IServiceMemAddr memoryOnly = new Target("memoryonly", Target.Table("memoryBitstreamDefs", Target.Node("memReadBitstreams", "64=r64"))).MemAddr;
+            Assert.Equal("r64", _Values(memoryOnly.GetBitStream(EOperationType.mem, EAccessWidth._64, true)));
         }
 
         [Fact]

@@ -16,21 +16,21 @@ namespace Intel.DAL.Services.MemAddr.Impl
             Name = nav.Name;
 
             string strAccessWidth;
-            EAccessWidth = ((IStateNodeProps)nav).TryGetTagValue("EAccessWidth", out strAccessWidth)
+            EAccessWidth = nav.TryGetTagValue("EAccessWidth", out strAccessWidth)
                                ? strAccessWidth
                                : string.Empty;
 
             string strAddressType;
             // Parsing ignores case, but a present tag whose text names no EAddressType member
             // throws; a missing tag defaults to Virtual.
-            EAddressType = ((IStateNodeProps)nav).TryGetTagValue("EAddressType", out strAddressType)
+            EAddressType = nav.TryGetTagValue("EAddressType", out strAddressType)
                                ? (EAddressType)Enum.Parse(typeof(EAddressType), strAddressType, true)
                                : EAddressType.Virtual;
 
             string strIsCacheable;
             // A present IsCacheable tag that is not "true" or "false" leaves IsCacheable at its
             // default of false.
-            if (((IStateNodeProps)nav).TryGetTagValue("IsCacheable", out strIsCacheable))
+            if (nav.TryGetTagValue("IsCacheable", out strIsCacheable))
             {
                 bool val;
                 if (bool.TryParse(strIsCacheable, out val))

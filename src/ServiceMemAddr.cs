@@ -371,8 +371,7 @@ namespace Intel.DAL.Services.MemAddr.Impl
                 IJobService jobService = _serviceRegistry.GetService<IJobService>();
                 IJob job = jobService.CreateJob("VMCSSize");
                 IBuilderArchReg mainBuilder = jobService.GetBuilder<IBuilderArchReg>(job.Main);
-                // 1152 is 0x480, the MSR address named in the method comment.
-                mainBuilder.Read(String.Format("msr._address(\'0x{0:x}\')", 1152));
+                mainBuilder.Read(String.Format("msr._address('0x{0:x}')", 0x480));
 
                 val = job.Execute(thread).WaitCompletion().GetData().Read("msr") as BitData;
 
@@ -401,7 +400,7 @@ namespace Intel.DAL.Services.MemAddr.Impl
                 IJobService jobService = _serviceRegistry.GetService<IJobService>();
                 IJob job = jobService.CreateJob("VMCSRevision");
                 IBuilderArchReg mainBuilder = jobService.GetBuilder<IBuilderArchReg>(job.Main);
-                mainBuilder.Read(String.Format("msr._address(\'0x{0:x}\')", 1152));
+                mainBuilder.Read(String.Format("msr._address('0x{0:x}')", 0x480));
 
                 val = job.Execute(thread).WaitCompletion().GetData().Read("msr") as BitData;
 

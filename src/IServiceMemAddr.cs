@@ -23,7 +23,7 @@ namespace Intel.DAL.Services.MemAddr
         void InvalidateMemoryCache();
 
         List<BitStreamDefVal> GetBitStream(EOperationType bsCategory, Nullable<EAccessWidth> accessWidth, bool bReadbitStream);
-        List<BitStreamDefVal> GetBitStream(EOperationType bsCategory, Nullable<EAccessWidth> accessWidth, bool bReadbitStream, Nullable<EMemoryAccessBlock> bIsFirst, bool bUseFastReadMemory);
+        List<BitStreamDefVal> GetBitStream(EOperationType bsCategory, Nullable<EAccessWidth> accessWidth, bool bReadbitStream, Nullable<EMemoryAccessBlock> accessBlock, bool bUseFastReadMemory);
         bool FastReadMemoryEn { get; set; }
 
         List<string> QueryVMCSPointerAccess(string vmcsPointer);

@@ -126,16 +126,16 @@ namespace Intel.DAL.Services.MemAddr.Impl
         }
 
         /// <summary>
-        /// With bIsFirst null the plain read or write stream is used. With First, or anything else,
+        /// With accessBlock null the plain read or write stream is used. With First, or anything else,
         /// the first or next stream is used. Fast reads also choose a separate Last stream.
         /// </summary>
-        public List<BitStreamDefVal> GetBitStream(EOperationType bsCategory, Nullable<EAccessWidth> accessWidth, bool bReadbitStream, Nullable<EMemoryAccessBlock> bIsFirst, bool bUseFastReadMemory)
+        public List<BitStreamDefVal> GetBitStream(EOperationType bsCategory, Nullable<EAccessWidth> accessWidth, bool bReadbitStream, Nullable<EMemoryAccessBlock> accessBlock, bool bUseFastReadMemory)
         {
             if (s_logger.IsDebugEnabled)
             {
                 s_logger.DebugFormat("serviceMemAddr: Retrieving bitstream({0}, {1}, {2}, {3})",
                                      bsCategory, accessWidth.HasValue ? accessWidth.Value.ToString() : "<null>", 
-                                     bReadbitStream, bIsFirst);
+                                     bReadbitStream, accessBlock);
             }
 
             bool val;
@@ -157,19 +157,19 @@ namespace Intel.DAL.Services.MemAddr.Impl
             bUseFastReadMemory &= FastReadMemoryEn;
 
             string strBitstream = bReadbitStream ?
-                bIsFirst == null ?
+                accessBlock == null ?
                 READBITSTREAMS :
-                bIsFirst == EMemoryAccessBlock.First ?
+                accessBlock == EMemoryAccessBlock.First ?
                 READBITSTREAMSFIRST :
                 READBITSTREAMSNEXT :
-                bIsFirst == null ?
+                accessBlock == null ?
                 WRITEBITSTREAMS :
-                bIsFirst == EMemoryAccessBlock.First ?
+                accessBlock == EMemoryAccessBlock.First ?
                 WRITEBITSTREAMSFIRST :
                 WRITEBITSTREAMSNEXT;
 
-            if (bUseFastReadMemory && bReadbitStream && bIsFirst != null)
-                switch (bIsFirst)
+            if (bUseFastReadMemory && bReadbitStream && accessBlock != null)
+                switch (accessBlock)
                 {
                     case EMemoryAccessBlock.First: strBitstream = FREADBITSTREAMSFIRST; break;
                     case EMemoryAccessBlock.Last: strBitstream = FREADBITSTREAMSLAST; break;
@@ -196,7 +196,7 @@ namespace Intel.DAL.Services.MemAddr.Impl
             // A missing First or Next block falls back to the plain stream without fast read. A
             // missing Last does not fall back, and FastReadMemoryEn relies on that to detect
             // support.
-            if ((bIsFirst != null) && !bFound && (bIsFirst != EMemoryAccessBlock.Last))
+            if ((accessBlock != null) && !bFound && (accessBlock != EMemoryAccessBlock.Last))
             {
                 bitStreams = GetBitStream(bsCategory, accessWidth, bReadbitStream, null, false);
             }

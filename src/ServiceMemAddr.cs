@@ -367,7 +367,7 @@ namespace Intel.DAL.Services.MemAddr.Impl
 
             try
             {
-                BitData val = new BitData();
+                BitData val;
                 IJobService jobService = _serviceRegistry.GetService<IJobService>();
                 IJob job = jobService.CreateJob("VMCSSize");
                 IBuilderArchReg mainBuilder = jobService.GetBuilder<IBuilderArchReg>(job.Main);
@@ -396,7 +396,7 @@ namespace Intel.DAL.Services.MemAddr.Impl
 
             try
             {
-                BitData val = new BitData();
+                BitData val;
                 IJobService jobService = _serviceRegistry.GetService<IJobService>();
                 IJob job = jobService.CreateJob("VMCSRevision");
                 IBuilderArchReg mainBuilder = jobService.GetBuilder<IBuilderArchReg>(job.Main);

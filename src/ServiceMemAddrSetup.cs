@@ -48,11 +48,9 @@ namespace Intel.DAL.Services.MemAddr.Impl
                 throw new MemoryArgumentNullException("vertex");
             }
 
-            LNode logicalDevice = null;
-
             // A device node that is not an LNode gives null here, and
             // GetLogicalNodeMemoryAndIODefs then throws.
-            logicalDevice = TargetStateService.GetDeviceNode() as LNode;
+            LNode logicalDevice = TargetStateService.GetDeviceNode() as LNode;
 
             // The definitions service is resolved once, from the first logical device seen, and
             // reused for every later load.

@@ -126,8 +126,8 @@ namespace Intel.DAL.Services.MemAddr.Impl
         }
 
         /// <summary>
-        /// With accessBlock null the plain read or write stream is used. With First, or anything else,
-        /// the first or next stream is used. Fast reads also choose a separate Last stream.
+        /// With accessBlock null the plain read or write stream is used. With First, or anything
+        /// else, the first or next stream is used. Fast reads also choose a separate Last stream.
         /// </summary>
         public List<BitStreamDefVal> GetBitStream(EOperationType bsCategory, Nullable<EAccessWidth> accessWidth, bool bReadbitStream, Nullable<EMemoryAccessBlock> accessBlock, bool bUseFastReadMemory)
         {
